@@ -56,6 +56,9 @@ namespace Intermec.SmartSystems.Services.Tests
             };
             info.EnvironmentVariables["MONO_REGISTRY_PATH"] = Root;
             info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            // Local time is noon in the host, so that the window settings of a test mean the same at any hour.
+            int offset = 12 - DateTime.UtcNow.Hour;
+            info.EnvironmentVariables["TZ"] = "Etc/GMT" + (offset > 0 ? "-" : "+") + Math.Abs(offset);
             host = Process.Start(info);
             processes.Add(host);
             host.OutputDataReceived += (sender, e) =>

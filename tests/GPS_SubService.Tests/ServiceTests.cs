@@ -62,7 +62,8 @@ namespace Intermec.SmartSystems.Services.Tests
 
     public class DownloadTests
     {
-        static void StartDownload(ServiceHost host, string file)
+        // The window 10 to 9 spans midnight and holds the host's noon.
+        static void StartDownload(ServiceHost host, string file, string destDir)
         {
             int port = FreePort();
             Directory.CreateDirectory(Path.Combine(host.Root, "ftp"));
@@ -70,8 +71,9 @@ namespace Intermec.SmartSystems.Services.Tests
             File.WriteAllBytes(Path.Combine(host.Root, "ftp", "new.cee"), new byte[] { 0xA0, 0, 1, 2, 0xFF, 10, 13 });
             File.WriteAllText(Path.Combine(host.Root, "dest", "Sirf3.cee"), "older EE data");
             host.StartServer("/usr/bin/python3", $"-m pyftpdlib -i 127.0.0.1 -p {port} -d {host.Root}/ftp", port);
-            host.Start(0, "127.0.0.1,1", Text("EESrcUrl", $"ftp://127.0.0.1:{port}/{file}"), Text("EEDestDir", host.Root + "\\dest"),
-                       Text("EEDownloadFileName", "Sirf3.cee"), Int("EEDownloadDayWindow", 1), Int("EEDownloadWindowEnd", 24));
+            host.Start(0, "127.0.0.1,1", Text("EESrcUrl", $"ftp://127.0.0.1:{port}/{file}"), Text("EEDestDir", host.Root + "\\" + destDir),
+                       Text("EEDownloadFileName", "Sirf3.cee"), Int("EEDownloadDayWindow", 1), Int("EEDownloadWindowStart", 10),
+                       Int("EEDownloadWindowEnd", 9));
         }
 
         [Fact]
@@ -79,7 +81,7 @@ namespace Intermec.SmartSystems.Services.Tests
         {
             using (ServiceHost host = new ServiceHost())
             {
-                StartDownload(host, "new.cee");
+                StartDownload(host, "new.cee", "dest");
                 host.WaitFor("LogEvent INFORM 205101", 90);
                 host.Stop();
                 Assert.Equal(File.ReadAllBytes(Path.Combine(host.Root, "ftp", "new.cee")),
@@ -87,12 +89,14 @@ namespace Intermec.SmartSystems.Services.Tests
             }
         }
 
-        [Fact]
-        public void AFileTheServerLacksWritesNothingAndLogsAFailure()
+        [Theory]
+        [InlineData("missing.cee", "dest")]
+        [InlineData("new.cee", "missing")]
+        public void AFileTheServerLacksOrAMissingFolderWritesNothingAndLogsAFailure(string file, string destDir)
         {
             using (ServiceHost host = new ServiceHost())
             {
-                StartDownload(host, "missing.cee");
+                StartDownload(host, file, destDir);
                 host.WaitFor("LogEvent FAIL 205102", 90);
                 host.Stop();
                 Assert.Equal("older EE data", File.ReadAllText(Path.Combine(host.Root, "dest", "Sirf3.cee")));
@@ -105,14 +109,17 @@ namespace Intermec.SmartSystems.Services.Tests
     {
         static readonly string[] PushSettings = { Int("EEPushDayWindow", 7), Int("EEPushWindowEnd", 24) };
 
-        [Fact]
-        public void OnlyDevicesWithExpiredDataAreNotified()
+        // The window 10 to 9 spans midnight and holds the host's noon.
+        [Theory]
+        [InlineData(0, 24)]
+        [InlineData(10, 9)]
+        public void OnlyDevicesWithExpiredDataAreNotified(int windowStart, int windowEnd)
         {
             using (ServiceHost host = new ServiceHost())
             {
                 int port = FreePort();
                 host.StartSqlServer(port, Device("CN70-OLD", 30), Device("CN70-NEW", 0), Device("CK71-OLD", 8), Device("CK71-NEW", 6));
-                host.Start(0, "127.0.0.1," + port, PushSettings);
+                host.Start(0, "127.0.0.1," + port, Int("EEPushDayWindow", 7), Int("EEPushWindowStart", windowStart), Int("EEPushWindowEnd", windowEnd));
                 Assert.EndsWith("GPS_SubService::PushWatcher 2", host.WaitFor("205103", 90));
                 host.Stop();
                 string[] notified = host.Output.Where(l => l.Contains("Action='Notify'")).ToArray();

@@ -293,7 +293,7 @@ namespace Intermec.SmartSystems.Services
                 }
 
                 DateTime endTime = startTime;
-                endTime = endTime.AddHours(((m_WindowStart < m_WindowEnd) ? (m_WindowEnd - m_WindowStart) : (m_WindowStart - m_WindowEnd)));
+                endTime = endTime.AddHours(((m_WindowStart <= m_WindowEnd) ? (m_WindowEnd - m_WindowStart) : (24 - m_WindowStart + m_WindowEnd)));
 
                 TimeSpan diff = startTime.Subtract(now);
                 timeout = (int)diff.TotalSeconds * 1000;
@@ -336,11 +336,20 @@ namespace Intermec.SmartSystems.Services
                             if( EEInfo.Length != 0 )
                             {
                                 LogPrintf( "DownloadWatcher - Get File complete");
-                                File.Delete(m_DownloadDir + "\\" + m_EEFileName);
-                                File.Copy(EEPath, m_DownloadDir + "\\" + m_EEFileName );
-                                LogEvent(IManagedSubService.SS_SEVERITY_TYPE.INFORM, 205101, "GPS_SubService::DownloadWatcher");
-                                bRcvMessage = true;
-                                m_PushRegistryChanged_are.Set();
+                                try
+                                {
+                                    File.Delete(m_DownloadDir + "\\" + m_EEFileName);
+                                    File.Copy(EEPath, m_DownloadDir + "\\" + m_EEFileName );
+                                    LogEvent(IManagedSubService.SS_SEVERITY_TYPE.INFORM, 205101, "GPS_SubService::DownloadWatcher");
+                                    bRcvMessage = true;
+                                    m_PushRegistryChanged_are.Set();
+                                }
+                                catch( Exception e )
+                                {
+                                    LogPrintf( "DownloadWatcher - Copy File failed - " + e.ToString() );
+                                    LogEvent(IManagedSubService.SS_SEVERITY_TYPE.FAIL, 205102, "GPS_SubService::DownloadWatcher");
+                                    bRcvMessage = false;
+                                }
                             }
                             else
                             {
@@ -493,7 +502,7 @@ namespace Intermec.SmartSystems.Services
                 }
 
                 DateTime endTime = startTime;
-                endTime = endTime.AddHours(((m_PushWindowStart < m_PushWindowEnd) ? (m_PushWindowEnd - m_PushWindowStart) : (m_PushWindowStart - m_PushWindowEnd)));
+                endTime = endTime.AddHours(((m_PushWindowStart <= m_PushWindowEnd) ? (m_PushWindowEnd - m_PushWindowStart) : (24 - m_PushWindowStart + m_PushWindowEnd)));
 
                 TimeSpan diff = startTime.Subtract(now);
                 timeout = (int)diff.TotalSeconds * 1000;
