@@ -107,7 +107,8 @@ namespace Intermec.SmartSystems.Services.Tests
 
     public class PushTests
     {
-        static readonly string[] PushSettings = { Int("EEPushDayWindow", 7), Int("EEPushWindowEnd", 24) };
+        static string[] PushSettings(int windowStart, int windowEnd) =>
+            new[] { Int("EEPushDayWindow", 7), Int("EEPushWindowStart", windowStart), Int("EEPushWindowEnd", windowEnd) };
 
         // The window 10 to 9 spans midnight and holds the host's noon.
         [Theory]
@@ -119,7 +120,7 @@ namespace Intermec.SmartSystems.Services.Tests
             {
                 int port = FreePort();
                 host.StartSqlServer(port, Device("CN70-OLD", 30), Device("CN70-NEW", 0), Device("CK71-OLD", 8), Device("CK71-NEW", 6));
-                host.Start(0, "127.0.0.1," + port, Int("EEPushDayWindow", 7), Int("EEPushWindowStart", windowStart), Int("EEPushWindowEnd", windowEnd));
+                host.Start(0, "127.0.0.1," + port, PushSettings(windowStart, windowEnd));
                 Assert.EndsWith("GPS_SubService::PushWatcher 2", host.WaitFor("205103", 90));
                 host.Stop();
                 string[] notified = host.Output.Where(l => l.Contains("Action='Notify'")).ToArray();
@@ -134,7 +135,7 @@ namespace Intermec.SmartSystems.Services.Tests
         {
             using (ServiceHost host = new ServiceHost())
             {
-                host.Start(1, "127.0.0.1," + FreePort(), PushSettings);
+                host.Start(1, "127.0.0.1," + FreePort(), PushSettings(0, 24));
                 host.WaitFor("Init True", 30);
                 for (int seconds = 0; seconds < 90 && !File.ReadAllText(host.LogFile).Contains("Notifing Push script complete"); seconds++)
                     Thread.Sleep(1000);
