@@ -98,8 +98,8 @@ namespace Intermec.SmartSystems.Services
 
                 try
                 {
-                    RegistryKey LoggingKey = Registry.LocalMachine;
-                    LoggingKey = LoggingKey.OpenSubKey(SS_ROOT_PATH_KEY, RegistryKeyPermissionCheck.Default, RegistryRights.QueryValues);
+                    RegistryKey LoggingKey =
+                            Registry.LocalMachine.OpenSubKey(SS_ROOT_PATH_KEY, RegistryKeyPermissionCheck.Default, RegistryRights.QueryValues);
                     szLogFilePath = LoggingKey.GetValue(SS_ROOT_PATH_VALUE).ToString();
                     LoggingKey.Close();
 
@@ -132,8 +132,7 @@ namespace Intermec.SmartSystems.Services
 
         public override bool Init()
         {
-			string fmt = "Init - {0}";
-            LogPrintf( fmt, SS_GPS_SUBSERVICE_NAME);
+            LogPrintf( "Init - {0}", SS_GPS_SUBSERVICE_NAME);
 			
             LogEvent( IManagedSubService.SS_SEVERITY_TYPE.INFORM, 205104, "GPS_SubService::DownloadWatcher");
 
@@ -293,7 +292,7 @@ namespace Intermec.SmartSystems.Services
                 }
 
                 DateTime endTime = startTime;
-                endTime = endTime.AddHours(((m_WindowStart <= m_WindowEnd) ? (m_WindowEnd - m_WindowStart) : (24 - m_WindowStart + m_WindowEnd)));
+                endTime = endTime.AddHours((m_WindowStart <= m_WindowEnd) ? (m_WindowEnd - m_WindowStart) : (24 - m_WindowStart + m_WindowEnd));
 
                 TimeSpan diff = startTime.Subtract(now);
                 timeout = (int)diff.TotalSeconds * 1000;
@@ -395,7 +394,6 @@ namespace Intermec.SmartSystems.Services
                 System.IO.Stream responseStream = response.GetResponseStream();
 
 
-                long cl = response.ContentLength;
                 int bufferSize = 2048;
                 buffer = new byte[bufferSize];
 
@@ -502,7 +500,7 @@ namespace Intermec.SmartSystems.Services
                 }
 
                 DateTime endTime = startTime;
-                endTime = endTime.AddHours(((m_PushWindowStart <= m_PushWindowEnd) ? (m_PushWindowEnd - m_PushWindowStart) : (24 - m_PushWindowStart + m_PushWindowEnd)));
+                endTime = endTime.AddHours((m_PushWindowStart <= m_PushWindowEnd) ? (m_PushWindowEnd - m_PushWindowStart) : (24 - m_PushWindowStart + m_PushWindowEnd));
 
                 TimeSpan diff = startTime.Subtract(now);
                 timeout = (int)diff.TotalSeconds * 1000;
