@@ -310,13 +310,13 @@ namespace Intermec.SmartSystems.Services
 				LogPrintf( "DownloadWatcher   Next Stop time = {0}", endTime.ToString() );
 				LogPrintf( "DownloadWatcher   Diff Time = {0}, seconds {1}", diff.ToString(), diff.TotalSeconds.ToString() );
 
-                bool retreived = m_DownloadRegistryChanged_are.WaitOne(timeout, false);
+                bool signaled = m_DownloadRegistryChanged_are.WaitOne(timeout, false);
 
 				//	Exit the loop
 				if( !m_running )
 					break;
 
-                if( retreived )
+                if( signaled )
                 {
                     doFirst = true;
                 }
@@ -519,13 +519,13 @@ namespace Intermec.SmartSystems.Services
                 LogPrintf("PushWatcher   Next Stop time = {0}", endTime.ToString());
                 LogPrintf("PushWatcher   Diff Time = {0}, seconds {1}", diff.ToString(), diff.TotalSeconds.ToString());
 
-                bool retreived = m_PushRegistryChanged_are.WaitOne(timeout, false);
+                bool signaled = m_PushRegistryChanged_are.WaitOne(timeout, false);
 
                 //	Exit the loop
                 if (!m_running)
                     break;
 
-                if (retreived)
+                if (signaled)
                 {
                     bRcvMessage = true;
                 }
